@@ -46,7 +46,7 @@ namespace Vintagestory.API.Client
 
     public enum GlKeys { L = 94 }
 
-    public enum HotkeyType { CharacterControls, GUIOrOtherControls }
+    public enum HotkeyType { CharacterControls }
 
     public class KeyCombination
     {
@@ -134,29 +134,26 @@ namespace Vintagestory.API.Client
 
     public enum EnumButtonStyle { Normal }
 
+    /// <summary>Where an element lies; nothing is laid out here.</summary>
     public class ElementBounds
     {
-        public double X, Y, Width, Height;
-
         public static ElementBounds Fill => new ElementBounds();
 
-        public static ElementBounds Fixed(double x, double y, double width, double height)
-            => new ElementBounds { X = x, Y = y, Width = width, Height = height };
+        public static ElementBounds Fixed(double x, double y, double width, double height) => new ElementBounds();
 
         public ElementBounds WithAlignment(EnumDialogArea area) => this;
 
         public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
     }
 
+    /// <summary>A font; nothing is drawn here.</summary>
     public class CairoFont
     {
-        public double FontSize = 14;
-
         public static CairoFont WhiteSmallText() => new CairoFont();
 
         public static CairoFont WhiteDetailText() => new CairoFont();
 
-        public CairoFont WithFontSize(float fontSize) { FontSize = fontSize; return this; }
+        public CairoFont WithFontSize(float fontSize) => this;
     }
 
     /// <summary>One element of a window: a text, a hover text, a title bar or a button.</summary>

@@ -58,7 +58,7 @@ namespace Vintagestory.API.Common
     {
     }
 
-    public enum EnumChunkDirtyReason { NewlyCreated, NewlyLoaded, MarkedDirty }
+    public enum EnumChunkDirtyReason { MarkedDirty }
 
     public class AssetLocation
     {
@@ -141,7 +141,7 @@ namespace Vintagestory.API.Common
         public virtual void Initialize(ICoreAPI api, JsonObject properties) { }
     }
 
-    public enum EnumSoundType { Sound, Music, Ambient }
+    public enum EnumSoundType { Sound }
 
     public class SoundParams
     {

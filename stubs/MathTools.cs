@@ -38,8 +38,6 @@ namespace Vintagestory.API.MathTools
     public class Size2i
     {
         public int Width, Height;
-
-        public Size2i(int width, int height) { Width = width; Height = height; }
     }
 
     public static class GameMath

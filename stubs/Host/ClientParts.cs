@@ -260,7 +260,7 @@ namespace GameHost
 
             public BlockTextures(string blockCode) { this.blockCode = blockCode; }
 
-            public Size2i AtlasSize => new Size2i(2048, 2048);
+            public Size2i AtlasSize => new Size2i { Width = 2048, Height = 2048 };
 
             public TextureAtlasPosition this[string textureCode] => new TextureAtlasPosition { Texture = blockCode + "/" + textureCode };
         }
