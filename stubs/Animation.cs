@@ -126,14 +126,9 @@ namespace Vintagestory.API.Common
 
     public class PlayerHeadController
     {
-        protected IAnimationManager animManager;
         protected EntityPlayer entity;
 
-        public PlayerHeadController(IAnimationManager animator, EntityPlayer entity, Shape entityShape)
-        {
-            animManager = animator;
-            this.entity = entity;
-        }
+        public PlayerHeadController(IAnimationManager animator, EntityPlayer entity, Shape entityShape) { this.entity = entity; }
 
         /// <summary>Turns the head toward the view; the stand-in has no head to turn.</summary>
         public virtual void OnFrame(float dt) { }

@@ -47,16 +47,11 @@ namespace Vintagestory.GameContent
 
     public class BlockEntityAnimationUtil
     {
-        protected ICoreAPI api;
         protected BlockEntity be;
         public ClientAnimator animator;
         public BEAnimatableRenderer renderer;
 
-        public BlockEntityAnimationUtil(ICoreAPI api, BlockEntity be)
-        {
-            this.api = api;
-            this.be = be;
-        }
+        public BlockEntityAnimationUtil(ICoreAPI api, BlockEntity be) { this.be = be; }
 
         /// <summary>Builds the animator for the shape and a renderer that holds the shape's textures, looked up in texSource.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
