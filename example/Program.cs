@@ -85,11 +85,11 @@ Report("view back at centre");
 Console.WriteLine("   held lantern sounds: " + string.Join("; ", world.Sounds.Where(s => s.Params.RelativePosition).Take(3)) + $" ({world.Sounds.Count(s => s.Params.RelativePosition)} in all)");
 
 Console.WriteLine("\n== 6. Wall and ceiling lanterns (Base1 pose), wind (0.6, 0, 0.3)");
-foreach (var pos in new[] { wallPos, ceilingPos })
+foreach (var (pos, where) in new[] { (wallPos, "outdoors"), (ceilingPos, "in a closed room") })
 {
     var be = world.GetBlockEntity(pos);
     var util = be.GetBehavior<BEBehaviorAnimatable>().animUtil;
-    Console.WriteLine($"   {be.Block.Code.Path}: animations [{string.Join(", ", util.animator.ActiveAnimationCodes)}], textures {string.Join(", ", util.renderer.Textures.Select(t => t.Key + "=" + t.Value))}");
+    Console.WriteLine($"   {be.Block.Code.Path} {where}: animations [{string.Join(", ", util.animator.ActiveAnimationCodes)}], textures {string.Join(", ", util.renderer.Textures.Select(t => t.Key + "=" + t.Value))}");
     for (int i = 0; i < 3; i++)
     {
         client.Frames(40);
