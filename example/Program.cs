@@ -17,12 +17,6 @@ var settings = new ClientSettings();
 settings.Float.Set("flickeringlights-lanternMinFactor", 0.5f, true);
 
 var client = new GameClient(settings);
-client.World.RegisterBlock(new Block
-{
-    Code = new AssetLocation("immersivelanterns:windchime"),
-    EntityClass = "ImmersiveLanterns.BlockEntityWindChime",
-    Shape = new CompositeShape { Base = new AssetLocation("immersivelanterns:block/windchime") }
-});
 client.LoadMod(typeof(ModSystemImmersiveLanterns).Assembly);
 
 var plr = client.EnterWorld();

@@ -33,12 +33,6 @@ namespace ImmersiveLanterns.Tests
             foreach (var (field, value) in Tuning) field.SetValue(null, value);
             clock += 100_000_000;
             Client = new GameClient(settings, assetsRoot, clock);
-            Client.World.RegisterBlock(new Block
-            {
-                Code = new AssetLocation("immersivelanterns:windchime"),
-                EntityClass = "ImmersiveLanterns.BlockEntityWindChime",
-                Shape = new CompositeShape { Base = new AssetLocation("immersivelanterns:block/windchime") }
-            });
             Client.LoadMod(Mod);
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the game client, the host of the mod: it loads a mod's ModSystems, keeps the world, the
 // player, input, settings, windows and sounds, and runs frames. Nothing renders, nothing moves by
-// physics, and no asset is loaded beyond shape JSON and finding a sound's file.
+// physics, and no asset is loaded beyond block type and shape JSON and finding a sound's file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -65,12 +65,30 @@ namespace GameHost
         public string AssetFile(AssetLocation location) => Path.Combine(AssetsRoot, location.Domain, location.Path);
 
         /// <summary>
-        /// Loads the code mod built into the assembly, whose modinfo.json lies beside it: creates every
-        /// ModSystem in it, calls Start on each, then StartClientSide on each.
+        /// Loads the code mod built into the assembly, whose modinfo.json and assets lie beside it: makes a
+        /// block from each assets/domain/blocktypes/*.json, creates every ModSystem in the assembly, calls
+        /// Start on each, then StartClientSide on each.
         /// </summary>
         public void LoadMod(Assembly mod)
         {
-            var info = JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(mod.Location), "modinfo.json")));
+            var dir = Path.GetDirectoryName(mod.Location);
+            var info = JObject.Parse(File.ReadAllText(Path.Combine(dir, "modinfo.json")));
+            foreach (var domain in Directory.GetDirectories(Path.Combine(dir, "assets")))
+            {
+                var blocktypes = Path.Combine(domain, "blocktypes");
+                if (!Directory.Exists(blocktypes)) continue;
+                foreach (var file in Directory.GetFiles(blocktypes, "*.json"))
+                {
+                    var type = JObject.Parse(File.ReadAllText(file));
+                    var shape = (string)type["shape"]?["base"];
+                    World.RegisterBlock(new Block
+                    {
+                        Code = new AssetLocation(Path.GetFileName(domain), (string)type["code"]),
+                        EntityClass = (string)type["entityClass"],
+                        Shape = shape == null ? null : new CompositeShape { Base = new AssetLocation(shape) }
+                    });
+                }
+            }
             var systems = mod.GetTypes()
                 .Where(t => typeof(ModSystem).IsAssignableFrom(t) && !t.IsAbstract)
                 .Select(t => (ModSystem)Activator.CreateInstance(t)).ToList();
