@@ -322,7 +322,7 @@ namespace ImmersiveLanterns
             float velMax = (velR > velL ? velR : velL);
 
             // Trigger a single one-shot on movement bursts or on stop-start
-            if (swingCooldown <= 0f && (dAngMax >= SoundAngleDeltaDeg || velMax >= SoundVelDeltaDegS))
+            if (swingCooldown <= 0f && (armSwing || dAngMax >= SoundAngleDeltaDeg || velMax >= SoundVelDeltaDegS))
             {
                 PlaySwingOneShotFaded();
                 swingCooldown = MinSoundIntervalSec;

@@ -200,7 +200,7 @@ namespace ImmersiveLanterns
                 if (inDt > 0f)
                 {
                     // If we're close to target (or just crossed it), retarget to the opposite extreme.
-                    if ((s.YawVel > 0f && s.YawDeg >= s.YawTarget) || (s.YawVel < 0f && s.YawDeg <= s.YawTarget) || Math.Abs(s.YawDeg - s.YawTarget) < 3f)
+                    if ((s.YawTarget > 0f && s.YawVel > 0f && s.YawDeg >= s.YawTarget) || (s.YawTarget < 0f && s.YawVel < 0f && s.YawDeg <= s.YawTarget) || Math.Abs(s.YawDeg - s.YawTarget) < 3f)
                     {
                         Random rng = capi.World.Rand;
                         float mag = GameMath.Lerp(IndoorYawAmpMin, IndoorYawAmpMax, (float)rng.NextDouble());
@@ -318,7 +318,7 @@ namespace ImmersiveLanterns
                 else
                 {
                     // Already calm-settled: occasional random retarget, but never close to 0.
-                    if ((s.YawVel > 0f && s.YawDeg >= s.YawTarget) || (s.YawVel < 0f && s.YawDeg <= s.YawTarget) || Math.Abs(s.YawDeg - s.YawTarget) < 3f)
+                    if ((s.YawTarget > 0f && s.YawVel > 0f && s.YawDeg >= s.YawTarget) || (s.YawTarget < 0f && s.YawVel < 0f && s.YawDeg <= s.YawTarget) || Math.Abs(s.YawDeg - s.YawTarget) < 3f)
                     {
                         Random rng = capi.World.Rand;
                         float mag = GameMath.Lerp(CalmOutYawAmpMin, CalmOutYawAmpMax, (float)rng.NextDouble());

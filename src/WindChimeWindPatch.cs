@@ -278,8 +278,8 @@ namespace ImmersiveLanterns
 
                 // Flipping on overshoot as well as proximity keeps the target from being missed
                 // when a large step jumps past it.
-                bool yawAtLimitPlus = (st.YawVel > 0f && st.YawDeg >= st.YawTarget);
-                bool yawAtLimitMinus= (st.YawVel < 0f && st.YawDeg <= st.YawTarget);
+                bool yawAtLimitPlus = (st.YawTarget > 0f && st.YawVel > 0f && st.YawDeg >= st.YawTarget);
+                bool yawAtLimitMinus= (st.YawTarget < 0f && st.YawVel < 0f && st.YawDeg <= st.YawTarget);
                 bool nearTarget     = Math.Abs(st.YawDeg - st.YawTarget) < YawFlipEpsDeg;
 
                 if (yawAtLimitPlus || yawAtLimitMinus || nearTarget)

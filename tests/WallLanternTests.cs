@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
 using Vintagestory.GameContent;
@@ -61,6 +63,40 @@ namespace ImmersiveLanterns.Tests
             Assert.InRange(Math.Abs(Base1(closed).degOffY), 0.01f, 5f);
             Assert.True(Math.Abs(Base1(open).degOffZ) > 3);
             Assert.True(Math.Abs(Base1(calm).degOffZ) > 3);
+        }
+
+        // The lantern's swing state as the patch keeps it.
+        private static float YawTarget(BlockEntity be)
+        {
+            var patch = typeof(BlockEntityWindChime).Assembly.GetType("ImmersiveLanterns.LanternWallWindPatch");
+            object states = patch.GetField("States", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var args = new object[] { be, null };
+            states.GetType().GetMethod("TryGetValue").Invoke(states, args);
+            return (float)args[1].GetType().GetField("YawTarget").GetValue(args[1]);
+        }
+
+        [Fact]
+        public void ReachedYawTargetFlipsOnceAndHolds_InAClosedRoomAndInCalm()
+        {
+            using var host = new Host();
+            var closed = host.World.PlaceBlock("lantern-wall", new BlockPos(1, 5, 1));
+            host.Client.Rooms.DeclareRoom(new BlockPos(0, 4, 0), new BlockPos(2, 7, 2), 0);
+            var calm = host.World.PlaceBlock("lantern-wall", new BlockPos(20, 5, 1));
+            host.Client.Frames(3);
+
+            foreach (var be in new[] { closed, calm })
+            {
+                var flips = new List<int>();
+                float last = YawTarget(be);
+                for (int frame = 0; frame < 400; frame++)
+                {
+                    host.Client.Frame(0.25f);
+                    if (Math.Sign(YawTarget(be)) != Math.Sign(last)) flips.Add(frame);
+                    last = YawTarget(be);
+                }
+                Assert.NotEmpty(flips);
+                Assert.All(flips.Zip(flips.Skip(1), (a, b) => b - a), gap => Assert.True(gap > 4, gap + " frames"));
+            }
         }
 
         [Fact]
