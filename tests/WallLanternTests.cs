@@ -84,19 +84,24 @@ namespace ImmersiveLanterns.Tests
             var calm = host.World.PlaceBlock("lantern-wall", new BlockPos(20, 5, 1));
             host.Client.Frames(3);
 
-            foreach (var be in new[] { closed, calm })
+            var lanterns = new[] { closed, calm };
+            var flips = lanterns.Select(_ => new List<int>()).ToArray();
+            var last = lanterns.Select(YawTarget).ToArray();
+            for (int frame = 0; frame < 400; frame++)
             {
-                var flips = new List<int>();
-                float last = YawTarget(be);
-                for (int frame = 0; frame < 400; frame++)
+                host.Client.Frame(0.25f);
+                for (int i = 0; i < lanterns.Length; i++)
                 {
-                    host.Client.Frame(0.25f);
-                    if (Math.Sign(YawTarget(be)) != Math.Sign(last)) flips.Add(frame);
-                    last = YawTarget(be);
+                    float target = YawTarget(lanterns[i]);
+                    if (Math.Sign(target) != Math.Sign(last[i])) flips[i].Add(frame);
+                    last[i] = target;
                 }
-                Assert.NotEmpty(flips);
-                Assert.All(flips.Zip(flips.Skip(1), (a, b) => b - a), gap => Assert.True(gap > 4, gap + " frames"));
             }
+            Assert.All(flips, f =>
+            {
+                Assert.NotEmpty(f);
+                Assert.All(f.Zip(f.Skip(1), (a, b) => b - a), gap => Assert.True(gap > 4, gap + " frames"));
+            });
         }
 
         [Fact]
