@@ -80,10 +80,10 @@ namespace ImmersiveLanterns
 
         private static float ClampDt(float dt)
         {
-            // Caps the step at 0.25 s (the SwingDamping value) and floors it at 0. A long frame
-            // therefore cannot make the explicit spring integration overshoot wildly, and a
-            // negative dt cannot run it backwards.
-            return GameMath.Clamp(dt, 0f, SwingDamping);
+            // Caps the step at 0.25 s and floors it at 0. A long frame therefore cannot make the
+            // explicit spring integration overshoot wildly, and a negative dt cannot run it
+            // backwards.
+            return GameMath.Clamp(dt, 0f, 0.25f);
         }
 
         // EVENT-DRIVEN: invalidate on ANY chunk dirty event (block/entity/light changes), not a timer
@@ -208,13 +208,9 @@ namespace ImmersiveLanterns
                         s.YawAmp = s.YawTarget;
                     }
 
-                    float yaw = s.YawDeg;
-                    float yawVel = s.YawVel;
                     float pitch = 0f;
                     float side = 0f;
-                    StepSpring(inDt, IndoorYawHz, IndoorYawDamping, s.YawTarget, 0f, ref yaw, ref yawVel, ref pitch, ref side);
-                    s.YawDeg = yaw;
-                    s.YawVel = yawVel;
+                    StepSpring(inDt, IndoorYawHz, IndoorYawDamping, s.YawTarget, 0f, ref s.YawDeg, ref s.YawVel, ref pitch, ref side);
                 }
 
                 basePose.degOffY = s.YawDeg;
@@ -254,7 +250,7 @@ namespace ImmersiveLanterns
             // Keeps gusts random-feeling but avoids "flatten out / double up" artifacts.
             s.Gust1 += (float)(2.0 * Math.PI * GustHz1 * outDt); // hz1
             s.Gust2 += (float)(2.0 * Math.PI * GustHz2 * outDt); // hz2
-            float gusts = 0.7f * (float)Math.Sin(s.Gust1) + 0.3f * (float)Math.Sin(s.Gust2);
+            float gusts = GustMix1 * (float)Math.Sin(s.Gust1) + GustMix2 * (float)Math.Sin(s.Gust2);
             // The two sines mix to a value in [-1, 1], which maps to an envelope in [0.35, 1].
             // Example: gusts 0 gives 0.35 + 0.65 * 0.5 = 0.675. Wind is never scaled fully to
             // zero.
@@ -468,7 +464,7 @@ namespace ImmersiveLanterns
             }
         }
 
-        // === Requirement: only play if close enough to the player ===
+        // Only lanterns close enough to the player play a sound.
         private static bool IsCloseEnoughToHearSwing(ICoreClientAPI capi, BELantern bel)
         {
             try
@@ -482,9 +478,8 @@ namespace ImmersiveLanterns
                 double dz = (bel.Pos.Z + 0.5) - p.Z;
                 
                 // Direct distance check using squared distances for efficiency
-                double maxDist = GlobalSwingSoundMaxDistance;
                 // Compared squared, so 10 blocks means a squared distance of at most 100.
-                return (dx * dx + dy * dy + dz * dz) <= (maxDist * maxDist);
+                return (dx * dx + dy * dy + dz * dz) <= (GlobalSwingSoundMaxDistance * GlobalSwingSoundMaxDistance);
             }
             catch
             {
@@ -492,7 +487,7 @@ namespace ImmersiveLanterns
             }
         }
 
-        // === Requirement: one-shot swing sound, rate-limited globally across lanterns ===
+        // One-shot swing sound, rate-limited globally across lanterns.
         private static void PlaySwingSoundOneShot(ICoreClientAPI capi, BELantern bel)
         {
             try
