@@ -143,7 +143,7 @@ namespace ImmersiveLanterns
         [HarmonyPatch(typeof(ClientAnimator), "calculateMatrices", new Type[] { typeof(float) })]
         private static void BeforeCalculateMatrices(ClientAnimator __instance, float dt)
         {
-            var animator = (AnimatorBase)__instance;
+            AnimatorBase animator = __instance;
             if (!AnimToChime.TryGetValue(animator, out var be)) return;
 
             var capi = be.Api as ICoreClientAPI;
@@ -182,12 +182,12 @@ namespace ImmersiveLanterns
                     st.YawMul[i] = GameMath.Lerp(0.85f, 1.15f, (float)rnd.NextDouble());
 
                     // per-chime calm-jitter params
-                    st.CalmRateMul[i]  = GameMath.Lerp(WindyYawJitterRate, 1.2f, (float)rnd.NextDouble());
-                    st.CalmYawMul[i]   = GameMath.Lerp(GustMix1, 1.3f, (float)rnd.NextDouble());
+                    st.CalmRateMul[i]  = GameMath.Lerp(0.8f, 1.2f, (float)rnd.NextDouble());
+                    st.CalmYawMul[i]   = GameMath.Lerp(0.7f, 1.3f, (float)rnd.NextDouble());
                     st.CalmYawPhase[i] = (float)(rnd.NextDouble() * Math.PI * 2.0);
-                    st.CalmXMul[i]     = GameMath.Lerp(GustMix1, 1.3f, (float)rnd.NextDouble());
+                    st.CalmXMul[i]     = GameMath.Lerp(0.7f, 1.3f, (float)rnd.NextDouble());
                     st.CalmXPhase[i]   = (float)(rnd.NextDouble() * Math.PI * 2.0);
-                    st.CalmZMul[i]     = GameMath.Lerp(GustMix1, 1.3f, (float)rnd.NextDouble());
+                    st.CalmZMul[i]     = GameMath.Lerp(0.7f, 1.3f, (float)rnd.NextDouble());
                     st.CalmZPhase[i]   = (float)(rnd.NextDouble() * Math.PI * 2.0);
                 }
                 st.Seeded = true;
@@ -208,22 +208,22 @@ namespace ImmersiveLanterns
             float gustScale = GustMinScale + (1f - GustMinScale) * (0.5f + 0.5f * gustMix);
 
             var wind = capi.World.BlockAccessor.GetWindSpeedAt(be.Pos.ToVec3d());
-            double windUnitX = (double)wind.X;
-            double windUnitZ = (double)wind.Z;
+            double windX = wind.X;
+            double windZ = wind.Z;
 
-            double lw_x = +cosT * windUnitX + sinT * windUnitZ;
-            double lw_z = -sinT * windUnitX + cosT * windUnitZ;
+            double localWindX = +cosT * windX + sinT * windZ;
+            double localWindZ = -sinT * windX + cosT * windZ;
 
-            double windUnitXGusted = lw_x * gustScale;
-            double windUnitZGusted = lw_z * gustScale;
+            double windXGusted = localWindX * gustScale;
+            double windZGusted = localWindZ * gustScale;
 
             float tgtSide = 0f, tgtPitch = 0f;
             // Components below MinWind leave the target at zero so the dead-zone snap below can
             // settle the chime.
-            if (Math.Abs(windUnitXGusted) >= MinWind)
-                tgtSide = GameMath.Clamp((float)(windUnitXGusted * WindSideScale * WindIntensity), -MaxSide, MaxSide);
-            if (Math.Abs(windUnitZGusted) >= MinWind)
-                tgtPitch = GameMath.Clamp((float)(windUnitZGusted * WindPitchScale * WindIntensity), -MaxPitch, MaxPitch);
+            if (Math.Abs(windXGusted) >= MinWind)
+                tgtSide = GameMath.Clamp((float)(windXGusted * WindSideScale * WindIntensity), -MaxSide, MaxSide);
+            if (Math.Abs(windZGusted) >= MinWind)
+                tgtPitch = GameMath.Clamp((float)(windZGusted * WindPitchScale * WindIntensity), -MaxPitch, MaxPitch);
 
             StepSpring(fdt, SwingHz, SwingDamping, tgtPitch, tgtSide, ref st.PitchDeg, ref st.PitchVel, ref st.SideDeg, ref st.SideVel);
 
@@ -243,7 +243,7 @@ namespace ImmersiveLanterns
                 }
             }
 
-            float rawMag = (float)Math.Sqrt(windUnitXGusted * windUnitXGusted + windUnitZGusted * windUnitZGusted) * EnvScale;
+            float rawMag = (float)Math.Sqrt(windXGusted * windXGusted + windZGusted * windZGusted) * EnvScale;
             // Envelope 0..1 for micro jitter: e.g. gusted magnitude 0.4 → 0.5 → 0.5^1.2 ≈ 0.44.
             float calmScale = GameMath.Clamp((float)Math.Pow(GameMath.Clamp(rawMag, 0f, 1f), EnvPow), 0f, 1f);
 
@@ -252,10 +252,10 @@ namespace ImmersiveLanterns
             // 5% speed.
             if (calmScale < EnvCutoff) { calmScale = 0f; phaseScale = CalmPhaseScaleMin; }
 
-            float windMag = GameMath.Sqrt((float)(windUnitXGusted * windUnitXGusted + windUnitZGusted * windUnitZGusted));
+            float windMag = GameMath.Sqrt((float)(windXGusted * windXGusted + windZGusted * windZGusted));
             // Yaw swing amplitude in degrees; e.g. magnitude 0.5 gives 0.5·25·0.3 = 3.75°, capped
             // at 30°.
-            float yawAmplitude = (float)GameMath.Clamp(windMag * WindYawScale * WindIntensity, 0f, MaxWindYawDeg);
+            float yawAmplitude = GameMath.Clamp(windMag * WindYawScale * WindIntensity, 0f, MaxWindYawDeg);
 
             bool windyYaw = yawAmplitude > 0.5f;
 
@@ -303,7 +303,7 @@ namespace ImmersiveLanterns
             }
             else
             {
-                float ampY = (float)GameMath.Clamp(yawAmplitude, 0f, MaxWindYawDeg);
+                float ampY = GameMath.Clamp(yawAmplitude, 0f, MaxWindYawDeg);
 
                 if (st.YawTarget == 0f)
                 {
@@ -347,13 +347,13 @@ namespace ImmersiveLanterns
                 var pose = poses[i];
                 if (pose == null) continue;
 
-            st.Phase[i] += (st.Speed[i] * 2f * (float)Math.PI) * fdt * phaseScale;
+                st.Phase[i] += (st.Speed[i] * 2f * (float)Math.PI) * fdt * phaseScale;
 
                 float jAmpX = BaseJitterDeg + calmScale * st.AmpX[i];
                 float jAmpZ = BaseJitterDeg + calmScale * st.AmpZ[i];
 
                 // Offsets each chime's phase by i·0.35 rad so the five do not move in lockstep.
-                float phase = st.Phase[i] + i * GustMinScale;
+                float phase = st.Phase[i] + i * 0.35f;
                 float jx = jAmpX * GameMath.Sin(phase);
                 float jz = jAmpZ * GameMath.Cos(phase);
 
@@ -364,7 +364,7 @@ namespace ImmersiveLanterns
 
                 if (!windyYaw)
                 {
-                    float baseMag = (float)Math.Abs(st.YawTarget);
+                    float baseMag = Math.Abs(st.YawTarget);
                     // Both bounds are 2.5, so calm jitter amplitude is always 2.5° regardless of
                     // the target.
                     float amp     = GameMath.Clamp(baseMag, CalmYawMinDeg, CalmYawMaxDeg);
@@ -378,7 +378,7 @@ namespace ImmersiveLanterns
                     side  = GameMath.Clamp(side  + zJ,       -MaxSide,  MaxSide);
                 }
 
-                float jitterWind = 3f * GameMath.Sin(st.Phase[i] * WindyYawJitterRate + i * 0.41f);
+                float jitterWind = WindyYawJitterDeg * GameMath.Sin(st.Phase[i] * WindyYawJitterRate + i * 0.41f);
                 // In windy mode a ±3° wobble is added on top of the spring yaw.
                 float finalYaw   = GameMath.Clamp(yaw + (windyYaw ? jitterWind : 0f), -MaxYaw, MaxYaw);
 
