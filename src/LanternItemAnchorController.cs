@@ -172,7 +172,7 @@ namespace ImmersiveLanterns
                 float moveHz = GameMath.Clamp(MoveHzMin + speed * MoveHzPerSpeed, MoveHzMin, MoveHzMax);
                 float dtSafe = GameMath.Clamp(dt, 0f, 0.25f);
                 movePhase += (float)(Math.PI * 2.0) * moveHz * dtSafe;
-                float sin = (float)GameMath.Sin(movePhase);
+                float sin = GameMath.Sin(movePhase);
 
                 // Bob amplitude is a quarter of the inertia angle, at most 10°; side bob runs at
                 // 80% of that.
@@ -280,7 +280,7 @@ namespace ImmersiveLanterns
 
                 float yawDeltaDeg = deltaYawRad * GameMath.RAD2DEG;
                 // The 0.1° threshold counts a mouse turn as activity for swing detection.
-                if (Math.Abs(yawDeltaDeg) > MicroRetargetMin) mouseBumpedSwing = true;
+                if (Math.Abs(yawDeltaDeg) > 0.1f) mouseBumpedSwing = true;
 
                 // Yaw delta is scaled by 3 and held to ±360° before joining the side target.
                 sideTarget += GameMath.Clamp(yawDeltaDeg * LookYawScale, -MaxSide, MaxSide);
@@ -313,12 +313,12 @@ namespace ImmersiveLanterns
                 ref pitchDegL, ref pitchVelL, ref sideDegL, ref sideVelL);
 
             // Compute aggregated deltas/velocities for sound (union of both hands)
-            float dAngR = (float)(Math.Abs(pitchDegR - oldPitchR) + Math.Abs(sideDegR - oldSideR));
-            float dAngL = (float)(Math.Abs(pitchDegL - oldPitchL) + Math.Abs(sideDegL - oldSideL));
+            float dAngR = Math.Abs(pitchDegR - oldPitchR) + Math.Abs(sideDegR - oldSideR);
+            float dAngL = Math.Abs(pitchDegL - oldPitchL) + Math.Abs(sideDegL - oldSideL);
             float dAngMax = (dAngR > dAngL ? dAngR : dAngL);
 
-            float velR = (float)(Math.Abs(pitchVelR) + Math.Abs(sideVelR));
-            float velL = (float)(Math.Abs(pitchVelL) + Math.Abs(sideVelL));
+            float velR = Math.Abs(pitchVelR) + Math.Abs(sideVelR);
+            float velL = Math.Abs(pitchVelL) + Math.Abs(sideVelL);
             float velMax = (velR > velL ? velR : velL);
 
             // Trigger a single one-shot on movement bursts or on stop-start
@@ -335,7 +335,7 @@ namespace ImmersiveLanterns
             // Fixed yaw offsets of −10° on the right and +10° on the left only when that hand
             // holds a lantern.
             float yawOffR = rightActive ? -10f : 0f;
-            float yawOffL = leftActive ? MoveOscMaxDeg : 0f;
+            float yawOffL = leftActive ? 10f : 0f;
 
             if (poseRight != null)
             {
@@ -365,9 +365,9 @@ namespace ImmersiveLanterns
                                        ref float sideDeg, ref float sideVel)
         {
             // Normal spring (used by movement/mouse/wind)
-            float w = 6.283185307179586f * 2.0f; // 2 Hz
+            float w = (float)(2.0 * Math.PI) * SwingHz;
             float k = w * w;
-            float c = 0.5f * w;
+            float c = 2f * SwingDamping * w;
 
             float pitchErr = pitchTarget - pitchDeg;
             float pitchAcc = k * pitchErr - c * pitchVel;
