@@ -49,9 +49,8 @@ namespace ImmersiveLanterns
             // Without either arm bone there is nothing to pose.
             if (upperArmR == null && upperArmL == null) return;
 
-            var ent = plr;
-            bool rl = IsLight(ent.RightHandItemSlot?.Itemstack);
-            bool ll = IsLight(ent.LeftHandItemSlot?.Itemstack);
+            bool rl = IsLight(plr.RightHandItemSlot?.Itemstack);
+            bool ll = IsLight(plr.LeftHandItemSlot?.Itemstack);
 
             // With no light in hand all offsets drop to zero and the baseline resets, so the next
             // grab starts without a jump from a stale yaw.
@@ -105,7 +104,7 @@ namespace ImmersiveLanterns
             }
 
             // Center snapping
-            float horizAngleDeg = GameMath.AngleRadDistance(ent.BodyYaw, yaw) * GameMath.RAD2DEG;
+            float horizAngleDeg = GameMath.AngleRadDistance(plr.BodyYaw, yaw) * GameMath.RAD2DEG;
             // Only when the view is within 2° of body facing and 2° of level are the arms snapped
             // fully back to neutral.
             float vertAngleDeg = pitch * GameMath.RAD2DEG;
@@ -126,9 +125,8 @@ namespace ImmersiveLanterns
         private void Apply()
         {
             bool fp = capi?.World.Player?.ImmersiveFpMode ?? false;
-            var ent = plr;
-            bool rl = IsLight(ent.RightHandItemSlot?.Itemstack);
-            bool ll = IsLight(ent.LeftHandItemSlot?.Itemstack);
+            bool rl = IsLight(plr.RightHandItemSlot?.Itemstack);
+            bool ll = IsLight(plr.LeftHandItemSlot?.Itemstack);
 
             // Immersive first person lowers a light-holding arm by 30°, and the clamp widens by
             // the same amount so the extra is not cut back off.
