@@ -282,12 +282,12 @@ namespace ImmersiveLanterns
 
                 composer.AddStaticText("Max forward tilt", textFont, ElementBounds.Fixed(15, 315, 120, 15));
                 composer.AddSlider(v => { LanternWallWindPatch.MaxPitch = v;
-                    capi.Settings.Float.Set(SwayMaxPitchKey, (float)v, true); return true; }, ElementBounds.Fixed(10, 335, 130, 20), "maxPitch");
+                    capi.Settings.Float.Set(SwayMaxPitchKey, v, true); return true; }, ElementBounds.Fixed(10, 335, 130, 20), "maxPitch");
                 composer.AddHoverText("Caps how far it leans forward/back.", textFont, 260, ElementBounds.Fixed(10, 335, 130, 20));
 
                 composer.AddStaticText("Max side tilt", textFont, ElementBounds.Fixed(165, 315, 120, 15));
                 composer.AddSlider(v => { LanternWallWindPatch.MaxSide = v;
-                    capi.Settings.Float.Set(SwayMaxSideKey, (float)v, true); return true; }, ElementBounds.Fixed(160, 335, 130, 20), "maxSide");
+                    capi.Settings.Float.Set(SwayMaxSideKey, v, true); return true; }, ElementBounds.Fixed(160, 335, 130, 20), "maxSide");
                 composer.AddHoverText("Caps how far it leans left/right.", textFont, 260, ElementBounds.Fixed(160, 335, 130, 20));
 
                 var coMinBounds = ElementBounds.Fixed(10, 380, 280, 20);

@@ -138,7 +138,7 @@ namespace ImmersiveLanterns
 
             // BlockLantern may declare its own GetLightHsv override. Patching only the base method
             // would miss that override, so it is patched as well when it exists.
-            var blockLanternType = typeof(Vintagestory.GameContent.BlockLantern);
+            var blockLanternType = typeof(BlockLantern);
             var mGetLightHsv = AccessTools.Method(blockLanternType, "GetLightHsv", new Type[] { typeof(IBlockAccessor), typeof(BlockPos), typeof(ItemStack) });
             if (mGetLightHsv != null)
                 harmony.Patch(mGetLightHsv, postfix: postfix);
